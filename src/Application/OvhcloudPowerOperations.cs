@@ -94,7 +94,7 @@ internal sealed class OvhcloudPowerOperations
 		bool wasMarked = flag;
 		// The mark is set before stopping. If the stop then fails, the mark stays set, and start
 		// and reboot are refused from then on.
-		await _marks.SetAsync(instance.Id, OvhcloudMark.Suspended, value: true, ct);
+		await _marks.SetAsync(instance.Id, OvhcloudMark.Suspended, present: true, ct);
 		PanelActionResult panelActionResult = await StopLoadedAsync(api, instance, ct);
 		switch (panelActionResult.Outcome)
 		{
@@ -136,7 +136,7 @@ internal sealed class OvhcloudPowerOperations
 			return PanelActionResult.AlreadyDone();
 		}
 		// Only the mark is cleared. The instance is not started again.
-		await _marks.SetAsync(id, OvhcloudMark.Suspended, value: false, ct);
+		await _marks.SetAsync(id, OvhcloudMark.Suspended, present: false, ct);
 		_logger.LogInformation("OVHcloud instance of service {ServiceId} unsuspended.", service.ServiceId);
 		return PanelActionResult.Done();
 	}

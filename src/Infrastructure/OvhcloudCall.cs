@@ -19,6 +19,9 @@ internal sealed record OvhcloudCall(
     public static OvhcloudCall Get(string operation, string path, IReadOnlyList<KeyValuePair<string, string>> query) =>
         new(HttpMethod.Get, operation, path, query, null);
 
+    public static OvhcloudCall Get(string operation, string path) =>
+        new(HttpMethod.Get, operation, path, [], null);
+
     public static OvhcloudCall Post(string operation, string path) =>
         new(HttpMethod.Post, operation, path, [], null);
 

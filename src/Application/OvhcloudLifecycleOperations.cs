@@ -124,7 +124,7 @@ internal sealed class OvhcloudLifecycleOperations
             Region: region,
             FlavorId: flavor.Id,
             ImageId: image.Value.Id,
-            UserData: OvhcloudUserData.ForKey(key));
+            UserData: Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(OvhcloudUserData.ForKey(key))));
         OvhcloudResult<OvhcloudInstance> created = await api.CreateInstanceAsync(instance, ct);
         if (created.Failure is { } createFailure)
         {

@@ -86,7 +86,7 @@ public sealed class PluginRuleTests
     }
 
     [Theory]
-    [InlineData("Web-02", "b2-7", Debian, "GRA11", Key, PanelRefusalReason.NameTaken)]
+    [InlineData("Web-02", "b2-7", Debian, "GRA11", Key, PanelRefusalReason.Validation)]
     [InlineData("web-02", "b2-7", Debian, "GRA11", "ssh-ed25519", PanelRefusalReason.Validation)]
     [InlineData("web-02", "b2-7", Debian, "gra11", Key, PanelRefusalReason.Validation)]
     [InlineData("web-02", "win-b2-7", Debian, "GRA11", Key, PanelRefusalReason.PackageUnavailable)]

@@ -33,7 +33,7 @@ internal sealed class OvhcloudLifecycleOperations
     {
         if (!OvhcloudNames.IsValid(context.Name))
         {
-            return Refused(PanelRefusalReason.NameTaken);
+            return Refused(PanelRefusalReason.Validation);
         }
 
         if (string.IsNullOrWhiteSpace(context.Plan.Name))

@@ -58,7 +58,7 @@ internal sealed class OvhcloudMaintenanceOperations
             (OvhcloudFlavor flavor) => flavor.Id == instance.FlavorId);
         OvhcloudFlavor? requested = offering.FirstOrDefault(
             (OvhcloudFlavor flavor) => flavor.Name == context.Package.Name
-                && flavor.OsType == "linux");
+                && flavor.OsType == OvhcloudLifecycleOperations.LinuxOsType);
         if (requested is null)
         {
             return PanelActionResult.Refused(PanelRefusalReason.PackageUnavailable);

@@ -143,7 +143,7 @@ internal sealed class OvhcloudReadOperations
         // Plans are keyed by name, so duplicates are dropped by name; the "linux" comparison is
         // case-sensitive.
         IReadOnlyList<VirtualServerPlan> list = flavors.Value!
-            .Where(flavor => flavor.Available && flavor.Region == region && flavor.OsType == "linux" && !string.IsNullOrEmpty(flavor.Name))
+            .Where(flavor => flavor.Available && flavor.Region == region && flavor.OsType == OvhcloudLifecycleOperations.LinuxOsType && !string.IsNullOrEmpty(flavor.Name))
             .DistinctBy(flavor => flavor.Name)
             .OrderBy(flavor => flavor.Name, StringComparer.Ordinal)
             .Select(flavor => new VirtualServerPlan(flavor.Name, flavor.Vcpus, flavor.MemoryBytes, flavor.DiskBytes))

@@ -146,14 +146,14 @@ internal sealed class OvhcloudApiClient : IOvhcloudApi
 
     public Task<OvhcloudResult> StartAsync(string id, CancellationToken ct)
         => ChangeAsync(
-            OvhcloudCall.Post("start instance", OvhcloudPaths.InstanceAction(_project, id, "start")),
+            OvhcloudCall.Post("start instance", OvhcloudPaths.InstanceAction(_project, id, OvhcloudPaths.StartAction)),
             id,
             read => read.Status == OvhcloudInstanceStatus.Running,
             ct);
 
     public Task<OvhcloudResult> StopAsync(string id, CancellationToken ct)
         => ChangeAsync(
-            OvhcloudCall.Post("stop instance", OvhcloudPaths.InstanceAction(_project, id, "stop")),
+            OvhcloudCall.Post("stop instance", OvhcloudPaths.InstanceAction(_project, id, OvhcloudPaths.StopAction)),
             id,
             read => read.Status == OvhcloudInstanceStatus.Stopped,
             ct);
@@ -165,7 +165,7 @@ internal sealed class OvhcloudApiClient : IOvhcloudApi
     public Task<OvhcloudResult> RebootAsync(string id, CancellationToken ct)
     {
         var call = OvhcloudCall.Post(
-            "reboot instance", OvhcloudPaths.InstanceAction(_project, id, "reboot"), new OvhcloudRebootWire("soft"));
+            "reboot instance", OvhcloudPaths.InstanceAction(_project, id, OvhcloudPaths.RebootAction), new OvhcloudRebootWire("soft"));
         return _sender.SendAsync(call, ct);
     }
 
@@ -188,7 +188,7 @@ internal sealed class OvhcloudApiClient : IOvhcloudApi
     {
         var call = OvhcloudCall.Post(
             "reinstall instance",
-            OvhcloudPaths.InstanceAction(_project, id, "reinstall"),
+            OvhcloudPaths.InstanceAction(_project, id, OvhcloudPaths.ReinstallAction),
             new OvhcloudReinstallWire(imageId));
         var sent = await _sender.SendAsync(call, ct);
         if (sent.Failure is not null)
@@ -213,7 +213,7 @@ internal sealed class OvhcloudApiClient : IOvhcloudApi
     {
         var call = OvhcloudCall.Post(
             "resize instance",
-            OvhcloudPaths.InstanceAction(_project, id, "resize"),
+            OvhcloudPaths.InstanceAction(_project, id, OvhcloudPaths.ResizeAction),
             new OvhcloudResizeWire(flavorId));
         var sent = await _sender.SendAsync(call, ct);
         if (sent.Failure is not null)
@@ -237,7 +237,7 @@ internal sealed class OvhcloudApiClient : IOvhcloudApi
     {
         // The console is opened by a POST to the instance's vnc action; the mapper turns the reply
         // into the address.
-        var call = OvhcloudCall.Post("open console", OvhcloudPaths.InstanceAction(_project, id, "vnc"));
+        var call = OvhcloudCall.Post("open console", OvhcloudPaths.InstanceAction(_project, id, OvhcloudPaths.VncAction));
         var read = await _sender.SendAsync<OvhcloudVncWire>(call, ct);
         return read.Failure is { } failure
             ? OvhcloudResult<Uri>.Fail(failure)

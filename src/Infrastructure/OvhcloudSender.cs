@@ -126,7 +126,7 @@ internal sealed class OvhcloudSender(
 
         // This call must stay unsigned. Signing it would need the offset it is reading, and
         // ExchangeAsync would call back into this method without end.
-        var call = new OvhcloudCall(HttpMethod.Get, "read time", "auth/time", [], null, false);
+        var call = new OvhcloudCall(HttpMethod.Get, "read time", OvhcloudPaths.Time, [], null, false);
         var exchange = await ExchangeAsync(call, ct);
 
         // NumberStyles.None admits only digits, so the text is trimmed first. On failure nothing

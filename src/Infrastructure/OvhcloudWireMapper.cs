@@ -44,8 +44,8 @@ internal static class OvhcloudWireMapper
             wire.Region,
             wire.FlavorId,
             OvhcloudInstanceStatuses.Parse(wire.Status),
-            Ipv4Address: OvhcloudAddresses.PickPublic(addresses, 4L),
-            Ipv6Address: OvhcloudAddresses.PickPublic(addresses, 6L),
+            Ipv4Address: OvhcloudAddresses.PickPublic(addresses, OvhcloudAddresses.Version4),
+            Ipv6Address: OvhcloudAddresses.PickPublic(addresses, OvhcloudAddresses.Version6),
             OutgoingTrafficBytes: wire.CurrentMonthOutgoingTraffic is >= 0
                 ? wire.CurrentMonthOutgoingTraffic
                 : null);

@@ -24,7 +24,7 @@ internal sealed class OvhcloudMarkStore(IPluginStore store) : IOvhcloudMarks
         string key = OvhcloudMarkKeys.For(id, mark);
         if (present)
         {
-            await store.SetAsync(key, "1", ct);
+            await store.SetAsync(key, OvhcloudMarkKeys.SetValue, ct);
             return;
         }
 

@@ -25,10 +25,9 @@ internal sealed class OvhcloudPowerOperations
 	public async Task<PanelActionResult> StartAsync(IOvhcloudApi api, PanelService service, CancellationToken ct)
 	{
 		OvhcloudResult<OvhcloudInstance> loaded = await OvhcloudInstanceAccess.LoadAsync(api, service, ct);
-		if (loaded.Failure.HasValue)
+		if (loaded.Failure is { } failure)
 		{
-			OvhcloudFailure valueOrDefault = loaded.Failure.GetValueOrDefault();
-			return OvhcloudInstanceAccess.ActionFor(valueOrDefault);
+			return OvhcloudInstanceAccess.ActionFor(failure);
 		}
 		OvhcloudInstance instance = loaded.Value;
 		// Suspension is checked before status, so a suspended instance is refused even when it is
@@ -51,10 +50,9 @@ internal sealed class OvhcloudPowerOperations
 	public async Task<PanelActionResult> StopAsync(IOvhcloudApi api, PanelService service, CancellationToken ct)
 	{
 		OvhcloudResult<OvhcloudInstance> loaded = await OvhcloudInstanceAccess.LoadAsync(api, service, ct);
-		if (loaded.Failure.HasValue)
+		if (loaded.Failure is { } failure)
 		{
-			OvhcloudFailure valueOrDefault = loaded.Failure.GetValueOrDefault();
-			return OvhcloudInstanceAccess.ActionFor(valueOrDefault);
+			return OvhcloudInstanceAccess.ActionFor(failure);
 		}
 		return await StopLoadedAsync(api, loaded.Value, ct);
 	}
@@ -62,10 +60,9 @@ internal sealed class OvhcloudPowerOperations
 	public async Task<PanelActionResult> RebootAsync(IOvhcloudApi api, PanelService service, CancellationToken ct)
 	{
 		OvhcloudResult<OvhcloudInstance> loaded = await OvhcloudInstanceAccess.LoadAsync(api, service, ct);
-		if (loaded.Failure.HasValue)
+		if (loaded.Failure is { } failure)
 		{
-			OvhcloudFailure valueOrDefault = loaded.Failure.GetValueOrDefault();
-			return OvhcloudInstanceAccess.ActionFor(valueOrDefault);
+			return OvhcloudInstanceAccess.ActionFor(failure);
 		}
 		OvhcloudInstance instance = loaded.Value;
 		if (await _marks.IsSetAsync(instance.Id, OvhcloudMark.Suspended, ct))
@@ -84,37 +81,26 @@ internal sealed class OvhcloudPowerOperations
 	public async Task<PanelActionResult> SuspendAsync(IOvhcloudApi api, PanelService service, CancellationToken ct)
 	{
 		OvhcloudResult<OvhcloudInstance> loaded = await OvhcloudInstanceAccess.LoadAsync(api, service, ct);
-		if (loaded.Failure.HasValue)
+		if (loaded.Failure is { } failure)
 		{
-			OvhcloudFailure valueOrDefault = loaded.Failure.GetValueOrDefault();
-			return OvhcloudInstanceAccess.ActionFor(valueOrDefault);
+			return OvhcloudInstanceAccess.ActionFor(failure);
 		}
 		OvhcloudInstance instance = loaded.Value;
-		bool flag = await _marks.IsSetAsync(instance.Id, OvhcloudMark.Suspended, ct);
-		bool wasMarked = flag;
+		bool wasMarked = await _marks.IsSetAsync(instance.Id, OvhcloudMark.Suspended, ct);
 		// The mark is set before stopping. If the stop then fails, the mark stays set, and start
 		// and reboot are refused from then on.
 		await _marks.SetAsync(instance.Id, OvhcloudMark.Suspended, present: true, ct);
-		PanelActionResult panelActionResult = await StopLoadedAsync(api, instance, ct);
-		switch (panelActionResult.Outcome)
-		{
-		case PanelOperationOutcome.Done:
-		case PanelOperationOutcome.AlreadyDone:
-			flag = true;
-			break;
-		default:
-			flag = false;
-			break;
-		}
+		PanelActionResult stop = await StopLoadedAsync(api, instance, ct);
+		bool stopped = stop.Outcome is PanelOperationOutcome.Done or PanelOperationOutcome.AlreadyDone;
 		// A stop that failed or was refused is returned unchanged, and nothing is logged.
-		if (!flag)
+		if (!stopped)
 		{
-			return panelActionResult;
+			return stop;
 		}
 		_logger.LogInformation("OVHcloud instance of service {ServiceId} suspended.", service.ServiceId);
 		// Returns AlreadyDone only when the mark was already set and the instance was already
 		// stopped. A new mark or a stop that actually ran reports Done.
-		if (!wasMarked || panelActionResult.Outcome != PanelOperationOutcome.AlreadyDone)
+		if (!wasMarked || stop.Outcome != PanelOperationOutcome.AlreadyDone)
 		{
 			return PanelActionResult.Done();
 		}
@@ -124,14 +110,13 @@ internal sealed class OvhcloudPowerOperations
 	public async Task<PanelActionResult> UnsuspendAsync(IOvhcloudApi api, PanelService service, CancellationToken ct)
 	{
 		OvhcloudResult<OvhcloudInstance> loaded = await OvhcloudInstanceAccess.LoadAsync(api, service, ct);
-		if (loaded.Failure.HasValue)
+		if (loaded.Failure is { } failure)
 		{
-			OvhcloudFailure valueOrDefault = loaded.Failure.GetValueOrDefault();
-			return OvhcloudInstanceAccess.ActionFor(valueOrDefault);
+			return OvhcloudInstanceAccess.ActionFor(failure);
 		}
 		string id = loaded.Value.Id;
 		// An unmarked instance counts as already unsuspended, and nothing is written.
-		if (!(await _marks.IsSetAsync(id, OvhcloudMark.Suspended, ct)))
+		if (!await _marks.IsSetAsync(id, OvhcloudMark.Suspended, ct))
 		{
 			return PanelActionResult.AlreadyDone();
 		}
